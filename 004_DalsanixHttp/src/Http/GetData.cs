@@ -1,0 +1,12 @@
+namespace Dalsanix.Http.Http;
+
+/// <summary>
+/// Holds the values of the query string.
+/// </summary>
+public class GetData : HttpData
+{
+    public override string ToString()
+    {
+        return "GetData(" + base.ToString() + ")";
+    }
+}
