@@ -15,6 +15,9 @@ namespace Dalsanix.Core.Tasks {
 
         Task ExecuteAsync(TResource resource, CancellationToken ct);
 
+        /// <summary>
+        /// Receives the exception when a command cannot run or complete.
+        /// </summary>
         void Fail(Exception ex);
     }
 

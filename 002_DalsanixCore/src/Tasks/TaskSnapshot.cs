@@ -1,18 +1,5 @@
 namespace Dalsanix.Core.Tasks {
     /// <summary>
-    /// Idle is set on timeout and stays until the loop takes its next command, which sets it back
-    /// to Running.
-    /// </summary>
-    public enum CupperTaskState {
-        Created,
-        Running,
-        Idle,
-        Stopping,
-        Stopped,
-        Faulted
-    }
-
-    /// <summary>
     /// コマンド失敗 1 件分の記録。UI が拾えるだけの素直な読み取り専用の値。
     /// </summary>
     public record TaskFailure(
