@@ -23,6 +23,7 @@ namespace Dalsanix.Core.Tasks {
 
         protected CupperTask(string name) {
             Name = name;
+            StopToken = _stopCts.Token;
         }
 
         public Guid Id { get; } = Guid.NewGuid();
@@ -78,7 +79,10 @@ namespace Dalsanix.Core.Tasks {
 
         public virtual int PendingCount => 0;
 
-        protected CancellationToken StopToken => _stopCts.Token;
+        /// <summary>
+        /// Taken once at construction, so it can still be read after DisposeAsync has disposed _stopCts.
+        /// </summary>
+        protected CancellationToken StopToken { get; }
 
         protected void RequestStop() {
             State = CupperTaskState.Stopping;

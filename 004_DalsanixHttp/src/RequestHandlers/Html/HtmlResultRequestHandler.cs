@@ -4,7 +4,6 @@ using Dalsanix.Core;
 using Dalsanix.Http.Constants;
 using Dalsanix.Http.Exceptions;
 using Dalsanix.Http.Http;
-using Dalsanix.Http.Utility;
 
 namespace Dalsanix.Http.RequestHandlers.Html;
 

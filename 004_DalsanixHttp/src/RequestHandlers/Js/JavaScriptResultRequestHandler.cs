@@ -5,7 +5,6 @@ using Dalsanix.Core;
 using Dalsanix.Http.Constants;
 using Dalsanix.Http.Exceptions;
 using Dalsanix.Http.Http;
-using Dalsanix.Http.Utility;
 
 namespace Dalsanix.Http.RequestHandlers.Js;
 

@@ -7,7 +7,6 @@ using Dalsanix.Http.Constants;
 using Dalsanix.Http.Exceptions;
 using Dalsanix.Http.Http;
 using Dalsanix.Http.RequestHandlers.Error;
-using Dalsanix.Http.Utility;
 
 namespace Dalsanix.Http.RequestHandlers.Rest;
 
