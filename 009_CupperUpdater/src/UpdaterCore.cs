@@ -54,7 +54,7 @@ public static class UpdaterCore
                 using var src = await resp.Content.ReadAsStreamAsync(ct);
                 // FileMode.Create truncates any earlier file at destPath, and FileShare.None keeps
                 // other readers off the partial file.
-                await using var dst = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var dst = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None);
 
                 var buffer = new byte[81920];
                 long done = 0;
@@ -176,6 +176,10 @@ public static class UpdaterCore
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 // With duplicate entry names, the later entry overwrites the earlier one.
                 entry.ExtractToFile(dest, overwrite: true);
+                // net48（Mono）の ExtractToFile は Unix の実行ビットを落とす（.NET 6 以降は保持する）。
+                // zip に記録された実行ビットを戻し、再起動対象のスクリプトが起動できるようにする。
+                var unixMode = (entry.ExternalAttributes >> 16) & 0x1FF;
+                if (Path.DirectorySeparatorChar == '/' && (unixMode & 0x49) != 0) File.SetUnixFileMode(dest, (UnixFileMode)unixMode);
                 extracted++;
                 progress?.Invoke(extracted + skippedSelf, total);
             }
