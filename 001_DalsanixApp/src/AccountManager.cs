@@ -178,7 +178,7 @@ namespace Dalsanix.App
                 mreader.Start();
 
                 // imapアカウントはIDLE待受を併用（取得とは別立ての独立サイクル）。
-                if (account.BaseAccount.AccountType == EnumAccountType.Imap)
+                if (account.BaseAccount.AccountType == EnumAccountType.IMAP)
                 {
                     // IDLE calls TriggerNow on this reader, so a new-mail notice reuses the
                     // resident loop instead of opening another fetch.
@@ -345,9 +345,9 @@ namespace Dalsanix.App
 
         private void OnReceiveOutcome(object sender, MailReceiveOutcomeEventArg e)
         {
-            // NotConnected results leave the error list and Failed flag untouched, so the last
+            // Skipped (offline) results leave the error list and Failed flag untouched, so the last
             // real outcome stays visible; the outcome event is still forwarded.
-            if (e.Result != EnumReceiveResult.NotConnected)
+            if (e.Result != EnumReceiveResult.Skipped)
             {
                 lock (_errLock)
                 {

@@ -56,7 +56,7 @@ namespace Dalsanix.App {
         public string AccountName => _account.BaseAccount.AccountName;
 
         // 診断ログ用の略号（アカウント種別を含める）
-        private string DiagTag => _account.BaseAccount.AccountType == EnumAccountType.IMAP4 ? "[IMAP4]" : "[POP3]";
+        private string DiagTag => _account.BaseAccount.AccountType == EnumAccountType.IMAP ? "[IMAP4]" : "[POP3]";
         
         // コンストラクタ
         public MailReader(
@@ -143,7 +143,7 @@ namespace Dalsanix.App {
                         }).ConfigureAwait(false);
                 }
                 // IMAP4の場合：IMAP受信サーバからメール一覧を取得し、各メールをDBに保存
-                else if (_account.BaseAccount.AccountType == EnumAccountType.IMAP4) {
+                else if (_account.BaseAccount.AccountType == EnumAccountType.IMAP) {
                     // 受信箱・送信済み・ゴミ箱・迷惑メールを1サイクルで取得する
                     await _imap.ReceiveMailListAsync(_account.ID, _account.BaseAccount, _account.ImapAccount, existingUids,
                         email => { SaveOneMail(email); savedCount++; return Task.CompletedTask; }).ConfigureAwait(false);
@@ -160,7 +160,7 @@ namespace Dalsanix.App {
                     // new mail id. That is why these callbacks await the save instead of only
                     // posting it.
                     await _imap.ReceiveSystemFolderMailListAsync(_account.ID, _account.BaseAccount, _account.ImapAccount,
-                        EnumImapSystemFolder.Spam, existingUids,
+                        EnumImapSystemFolder.Junk, existingUids,
                         async email => { await SaveThenMarkAsync(email, markDeleted: false).ConfigureAwait(false); savedCount++; }).ConfigureAwait(false);
                 }
 
@@ -175,7 +175,7 @@ namespace Dalsanix.App {
                 }
 
                 // IMAP：サーバ側で変更された「既読/スター」を内部フラグへ取り込む（他端末での操作を反映する）。
-                if (_account.BaseAccount.AccountType == EnumAccountType.IMAP4) {
+                if (_account.BaseAccount.AccountType == EnumAccountType.IMAP) {
                     // This runs after the barrier so that freshly saved mail is included in the
                     // local flag list.
                     await SyncImapFlagsAsync(ct).ConfigureAwait(false);
@@ -292,12 +292,12 @@ namespace Dalsanix.App {
                     if (!remote.TryGetValue(m.Uid, out var flags)) { continue; }
                     // The server wins: local read and star state is overwritten whenever it
                     // differs.
-                    if (flags.Seen != m.IsRead) {
-                        _dbWriter.Post(new SetReadCommand(m.MailId, flags.Seen, _dbMail));
+                    if (flags.IsRead != m.IsRead) {
+                        _dbWriter.Post(new SetReadCommand(m.MailId, flags.IsRead, _dbMail));
                         synced++;
                     }
-                    if (flags.Flagged != m.IsStarred) {
-                        _dbWriter.Post(new SetStarredCommand(m.MailId, flags.Flagged, _dbMail));
+                    if (flags.IsStarred != m.IsStarred) {
+                        _dbWriter.Post(new SetStarredCommand(m.MailId, flags.IsStarred, _dbMail));
                         synced++;
                     }
                 }
@@ -315,7 +315,7 @@ namespace Dalsanix.App {
         // 削除する前に、本文＋添付ファイルをローカルへ保存する。
         private async Task ApplyRetentionAsync(CancellationToken ct) {
             var accountType = _account.BaseAccount.AccountType;
-            if (accountType != EnumAccountType.POP3 && accountType != EnumAccountType.IMAP4) {
+            if (accountType != EnumAccountType.POP3 && accountType != EnumAccountType.IMAP) {
                 return; // 送信専用プロトコルには受信箱が無い
             }
 
@@ -346,13 +346,13 @@ namespace Dalsanix.App {
             Func<string, bool> shouldDelete;   // UID ごとにサーバから削除するかを判定する
 
             switch (saving) {
-                case EnumSavingOption.None: {
+                case EnumSavingOption.NoSave: {
                     // Every server message that also exists locally is deleted. Messages that were
                     // never saved locally are kept.
                     shouldDelete = uid => byUid.ContainsKey(uid);   // 「保存しない」＝ローカルにあるものはすべてサーバから削除
                     break;
                 }
-                case EnumSavingOption.XDays: {
+                case EnumSavingOption.SaveAndDeleteByDate: {
                     // A zero or negative day count turns retention off instead of deleting
                     // everything.
                     if (opt.MailSavingDays <= 0) { return; }
@@ -362,7 +362,7 @@ namespace Dalsanix.App {
                     shouldDelete = uid => byUid.TryGetValue(uid, out var mail) && mail.ReceivedAt > 0 && mail.ReceivedAt < cutoff;
                     break;
                 }
-                case EnumSavingOption.XMail: {
+                case EnumSavingOption.SaveAndDeleteByCount: {
                     if (opt.MailSavingMails <= 0) { return; }
                     // Keeps the newest N mails by ReceivedAt. With 100 local mails and N = 80, the
                     // 20 oldest are deleted from the server.
@@ -370,7 +370,7 @@ namespace Dalsanix.App {
                     shouldDelete = uid => byUid.ContainsKey(uid) && !keep.Contains(uid);
                     break;
                 }
-                case EnumSavingOption.XStar: {
+                case EnumSavingOption.SaveAndKeepStarred: {
                     var starredUids = local.Where(x => x.IsStarred).Select(x => x.Uid).ToHashSet();
                     // Without this check, having no starred mail would make every local message
                     // eligible for deletion.

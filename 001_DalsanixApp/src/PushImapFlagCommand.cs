@@ -36,8 +36,8 @@ namespace Dalsanix.App {
                 // treated as an error.
                 if (m is null || string.IsNullOrEmpty(m.Pop3Uid)) return false;   // 未受信分は反映対象外
                 AccountDTO? a = _accountManager.GetAccountById((int)m.AccountID);
-                // POP3 has no server-side flags, so any account that is not IMAP4 returns false.
-                if (a is null || a.BaseAccount.AccountType != EnumAccountType.IMAP4) return false;
+                // POP3 has no server-side flags, so any account that is not IMAP returns false.
+                if (a is null || a.BaseAccount.AccountType != EnumAccountType.IMAP) return false;
                 await _imap.PushFlagsAsync(a.ID, a.BaseAccount, a.ImapAccount, m.Pop3Uid,
                     _seen, _starred, ct).ConfigureAwait(false);
                 return true;

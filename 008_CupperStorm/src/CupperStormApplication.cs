@@ -24,10 +24,10 @@ namespace CupperStorm
         private static readonly Router _router = new CupperStormRouter(HttpServerWebRoot);
 
         private static readonly StormCommandServer _cmd_server =
-            new StormCommandServer("cupper.storm.cmd");
+            new StormCommandServer(CupperPipe.StormCommandPipeName);
 
         private static readonly StormCommandServer _service_server =
-            new StormCommandServer("cupper.service.cmd");
+            new StormCommandServer(CupperPipe.ReceiveServicePipeName);
 
         private static readonly Lazy<CupperFacade> _data = new Lazy<CupperFacade>(
             () => StormComposition.Create(ReputationScanner));
@@ -540,6 +540,9 @@ namespace CupperStorm
             {
                 CpLog.Info("サービス起動のためコマンドパイプ（StormCommandServer）は無効です。停止は Stop-Service を使用してください。");
             }
+
+            // 常駐受信: 共有ファサードを組み立て、登録済みアカウントのバックグラウンド定期受信を始める。
+            await Data.StartBackgroundReceiveAsync().ConfigureAwait(false);
             return true;
         }
 
@@ -635,6 +638,8 @@ namespace CupperStorm
 
         public async Task ShutdownAsync(CancellationToken cancellationToken = default)
         {
+            if (_data.IsValueCreated)
+                await Data.StopBackgroundReceiveAsync().ConfigureAwait(false);
             // The same condition as at startup is used, so Stop is called only on pipes that were
             // started.
             if (CommandPipeEnabled)

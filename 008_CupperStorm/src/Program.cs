@@ -55,7 +55,7 @@ namespace CupperStorm
                 options.ServiceName = "CupperStorm";
             });
 
-            builder.Logging.AddEventLog();
+            if (OperatingSystem.IsWindows()) builder.Logging.AddEventLog();
 
             builder.Services.AddHostedService<CupperStormWorker>();
 

@@ -32,7 +32,7 @@ namespace CupperStorm
             // The pool holds four readers; idx goes into each name to tell the instances apart in
             // logs, and the key is ignored.
             PooledProcessorMap<string, DbReaderProcessor> readers = new PooledProcessorMap<string, DbReaderProcessor>(
-                poolSize: 4,
+                max: 4,
                 factory: (key, idx) => new DbReaderProcessor(
                     name: "DbReader[cupper_mail#" + idx + "]",
                     provider: dbProvider));
@@ -57,37 +57,37 @@ namespace CupperStorm
             smtpSendProcessor.Start();
 
             AccountManager accountManager = new AccountManager(
-                accountService: accountService,
-                optionsService: optionsService,
-                folderService: folderService,
-                writer: writer,
-                pop3Service: pop3Service,
-                imapService: imapService,
-                mailService: mailService,
-                attachmentService: attachmentService,
-                mailFieldService: mailFieldService,
-                syncLogService: syncLogService,
-                readers: readers);
+                db_pop3_acc: accountService,
+                db_options: optionsService,
+                db_folder: folderService,
+                dbWriter: writer,
+                pop3: pop3Service,
+                imap: imapService,
+                dbMail: mailService,
+                dbAttachment: attachmentService,
+                dbField: mailFieldService,
+                dbSyncLog: syncLogService,
+                dbReaderPool: readers);
 
             // The same service instances are passed to both AccountManager and the facade, so both
             // act on one shared state.
             return new CupperFacade(
-                accountMgr: accountManager,
-                mailService: mailService,
-                attachmentService: attachmentService,
-                mailFieldService: mailFieldService,
-                options: optionsService,
-                allowedDomains: allowedDomainService,
+                accountManager: accountManager,
+                dbMail: mailService,
+                dbAttachment: attachmentService,
+                dbField: mailFieldService,
+                dbAccountOptions: optionsService,
+                dbAllowedDomain: allowedDomainService,
                 domainReputation: domainReputation,
                 pop3: pop3Service,
                 imap: imapService,
-                folderService: folderService,
-                folderRuleService: folderRuleService,
-                mailAttrService: mailAttributeService,
-                writer: writer,
-                syncLog: syncLogService,
+                dbFolder: folderService,
+                dbFolderRule: folderRuleService,
+                dbMailAttribute: mailAttributeService,
+                dbWriter: writer,
+                dbSyncLog: syncLogService,
                 smtp: smtpService,
-                smtpSendProcessor: smtpSendProcessor);
+                smtpSender: smtpSendProcessor);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.Diagnostics;
 using Dalsanix.Core.Ipc;
-using Dalsanix.Mail.Database;
 using Microsoft.Data.Sqlite;
 
 namespace CupperStorm;

@@ -9,4 +9,5 @@ public enum EnumReputationUpdateStatus
     NoUpdate,
     Unavailable,
     Failed,
+    FetchFailed,
 }

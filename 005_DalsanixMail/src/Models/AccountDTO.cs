@@ -118,3 +118,152 @@ public record SmtpAccountDTO
         SmtpSsl = EnumSslOption.StartTls;
     }
 }
+
+public record AccountDTO
+{
+    public AccountDTO()
+    {
+        ID = 0;
+        BaseAccount = new BaseAccountDTO();
+        Pop3Account = new Pop3AccountDTO();
+        ImapAccount = new ImapAccountDTO();
+        SmtpAccount = new SmtpAccountDTO();
+    }
+
+
+    /// <summary>
+    /// Record copy constructor, used by "with" expressions. Replacing the compiler's shallow copy,
+    /// it clones every sub-object so a modified copy never shares mutable state with its source.
+    /// </summary>
+    protected AccountDTO(AccountDTO src)
+    {
+        // A null root folder tree on the source becomes an empty Mailbox instead of staying null.
+        RootMailbox = src.RootMailbox?.Clone() ?? new Mailbox();
+        ID = src.ID;
+        BaseAccount = src.BaseAccount.Clone();
+        Pop3Account = src.Pop3Account.Clone();
+        ImapAccount = src.ImapAccount.Clone();
+        SmtpAccount = src.SmtpAccount.Clone();
+    }
+
+    /// <summary>
+    /// Not serialized, so the folder tree must be rebuilt or assigned after loading an account from
+    /// JSON.
+    /// </summary>
+    [JsonIgnore]
+    public Mailbox RootMailbox { get; init; } = new Mailbox();
+
+    [JsonPropertyName("ID")]
+    public long ID { get; set; }
+    public BaseAccountDTO BaseAccount { get; set; } = new BaseAccountDTO();
+    public Pop3AccountDTO Pop3Account { get; set; } = new Pop3AccountDTO();
+    public ImapAccountDTO ImapAccount { get; set; } = new ImapAccountDTO();
+    public SmtpAccountDTO SmtpAccount { get; set; } = new SmtpAccountDTO();
+}
+
+public static class BaseAccountDTOExtensions
+{
+    /// <summary>
+    /// Copies the login fields into a new instance, so edits to the copy leave the source
+    /// unchanged. Throws on a null source.
+    /// </summary>
+    public static BaseAccountDTO Clone(this BaseAccountDTO src)
+    {
+        if (src == null)
+        {
+            throw new ArgumentNullException(nameof(src));
+        }
+
+        return new BaseAccountDTO
+        {
+            AccountType = src.AccountType,
+            AccountName = src.AccountName,
+            MailAddress = src.MailAddress,
+            Password = src.Password,
+        };
+    }
+}
+
+public static class Pop3AccountDTOExtensions
+{
+    public static Pop3AccountDTO Clone(this Pop3AccountDTO src)
+    {
+        if (src == null)
+        {
+            throw new ArgumentNullException(nameof(src));
+        }
+
+        return new Pop3AccountDTO
+        {
+            Pop3Host = src.Pop3Host,
+            Pop3Port = src.Pop3Port,
+            Pop3Ssl = src.Pop3Ssl,
+        };
+    }
+}
+
+public static class ImapAccountDTOExtensions
+{
+    public static ImapAccountDTO Clone(this ImapAccountDTO src)
+    {
+        if (src == null)
+        {
+            throw new ArgumentNullException(nameof(src));
+        }
+
+        return new ImapAccountDTO
+        {
+            ImapHost = src.ImapHost,
+            ImapPort = src.ImapPort,
+            ImapSsl = src.ImapSsl,
+        };
+    }
+}
+
+public static class SmtpAccountDTOExtensions
+{
+    public static SmtpAccountDTO Clone(this SmtpAccountDTO src)
+    {
+        if (src == null)
+        {
+            throw new ArgumentNullException(nameof(src));
+        }
+
+        return new SmtpAccountDTO
+        {
+            SmtpHost = src.SmtpHost,
+            SmtpPort = src.SmtpPort,
+            SmtpSsl = src.SmtpSsl,
+        };
+    }
+}
+
+
+public static class AccountDtoExtensions
+{
+    /// <summary>
+    /// Deep copy equivalent to the record copy constructor. It throws on a null source, and also
+    /// when any sub-account is null, because each nested Clone throws.
+    /// </summary>
+    public static AccountDTO Clone(this AccountDTO src)
+    {
+        if (src == null)
+        {
+            throw new ArgumentNullException(nameof(src));
+        }
+
+        // The empty constructor's defaults are built first and then overwritten by the
+        // initializer.
+        var dto = new AccountDTO
+        {
+            RootMailbox = src.RootMailbox?.Clone() ?? new Mailbox(),
+            ID = src.ID,
+            BaseAccount = src.BaseAccount.Clone(),
+            Pop3Account = src.Pop3Account.Clone(),
+            ImapAccount = src.ImapAccount.Clone(),
+            SmtpAccount = src.SmtpAccount.Clone(),
+        };
+
+        return dto;
+    }
+}

@@ -216,6 +216,25 @@ WHERE ID = @id;";
     /// </summary>
     public async Task<bool> DeleteAsync(OpenedConnection conn, long id, CancellationToken cancellationToken = default)
     {
+        // アカウントに結び付くメール（添付・フィールド・属性値）、取得ログ、フォルダ、オプションも消す
+        foreach (string sql in new[]
+                 {
+                     "DELETE FROM attachments WHERE mail_id IN (SELECT ID FROM mails WHERE account_id = @id);",
+                     "DELETE FROM mail_fields WHERE mail_id IN (SELECT ID FROM mails WHERE account_id = @id);",
+                     "DELETE FROM mail_attribute_values WHERE mail_id IN (SELECT ID FROM mails WHERE account_id = @id);",
+                     "DELETE FROM mails WHERE account_id = @id;",
+                     "DELETE FROM sync_logs WHERE account_id = @id;",
+                     "DELETE FROM folder_rules WHERE folder_id IN (SELECT ID FROM folders WHERE account_id = @id);",
+                     "DELETE FROM folders WHERE account_id = @id;",
+                     "DELETE FROM account_options WHERE account_id = @id;",
+                 })
+        {
+            await using DbCommand child = conn.CreateCommand();
+            child.CommandText = sql;
+            AddParameter(child, "@id", id);
+            await child.ExecuteNonQueryAsync(cancellationToken);
+        }
+
         await using DbCommand cmd = conn.CreateCommand();
         cmd.CommandText = @"
 DELETE FROM accounts

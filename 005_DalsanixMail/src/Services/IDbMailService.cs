@@ -92,10 +92,10 @@ public interface IDbMailService
     Task<bool> UpdateBodyAsync(OpenedConnection conn, long id, string textBody, string htmlBody, string originHash = "", CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Provides the data for retention decisions: UID, Unix time, and whether the mail is starred
+    /// Provides the data for retention decisions: UID, received time (UTC ticks), and whether the mail is starred
     /// (see SaveAndKeepStarred).
     /// </summary>
-    Task<List<(long Id, string ImapUid, long TimeUnix, bool Starred)>> GetRetentionInfoAsync(
+    Task<List<(long Id, string ImapUid, long ReceivedAt, bool Starred)>> GetRetentionInfoAsync(
         OpenedConnection conn,
         long accountId,
         CancellationToken cancellationToken = default);

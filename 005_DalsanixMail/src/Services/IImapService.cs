@@ -15,7 +15,7 @@ namespace Dalsanix.Mail.Services;
 public interface IImapService : IAsyncDisposable
 {
     event EventHandler<MailLoadingProgressEventArg> MailLoadingProgress;
-    IReadOnlyCollection<DalsanixTask> GetProcessors();
+    IReadOnlyCollection<CupperTask> GetProcessors();
     /// <summary>
     /// Calls onReceived once for each new mail whose UID is not in existingUids and returns the
     /// count.

@@ -13,7 +13,7 @@ namespace Dalsanix.Mail.Services;
 public interface IPop3Service : IAsyncDisposable
 {
     event EventHandler<MailLoadingProgressEventArg> MailLoadingProgress;
-    IReadOnlyCollection<DalsanixTask> GetProcessors();
+    IReadOnlyCollection<CupperTask> GetProcessors();
     /// <summary>
     /// Mail is deduplicated by both UID and Message-ID.
     /// </summary>

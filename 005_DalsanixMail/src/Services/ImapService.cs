@@ -94,7 +94,7 @@ public class ImapService : Service, IImapService, IAsyncDisposable
         long accountId,
         BaseAccountDTO baseacc,
         ImapAccountDTO imapacc,
-        IReadOnlyList<(long MailId, string Uid)> targets,
+        IReadOnlyList<(long Id, string ImapUid)> targets,
         Func<long, EmailDTO, Task> onFetched,
         CancellationToken cancellationToken = default)
         => GetProcessor(accountId, baseacc, imapacc).PrefetchBodiesAsync(targets, onFetched, cancellationToken);
@@ -163,9 +163,9 @@ public class ImapService : Service, IImapService, IAsyncDisposable
     }
 
     /// <inheritdoc/>
-    public IReadOnlyCollection<DalsanixTask> GetProcessors()
+    public IReadOnlyCollection<CupperTask> GetProcessors()
     {
-        var list = new List<DalsanixTask>(_processors.All);
+        var list = new List<CupperTask>(_processors.All);
         // Watchers are copied under the lock, so the returned list is a snapshot that later starts
         // and stops do not change.
         lock (_idleLock) { list.AddRange(_idleWatchers.Values); }

@@ -20,8 +20,7 @@ public sealed class DeleteAccountUnitCommand : CommandBase<OpenedConnection, boo
     public override string Name => "DeleteAccount";
 
     /// <summary>
-    /// Only the account row is removed here; whether options, folders or mail go with it depends on
-    /// DeleteAsync.
+    /// DeleteAsync removes the account row with its mails, sync logs, folders and options.
     /// </summary>
     protected override Task<bool> RunAsync(OpenedConnection conn, CancellationToken ct)
         => _dbAccount.DeleteAsync(conn, _accountId, ct);

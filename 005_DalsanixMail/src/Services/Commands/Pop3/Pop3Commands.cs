@@ -93,3 +93,84 @@ internal sealed class ReceiveHeadersCommand : CommandBase<Pop3Client, int>
         return received;
     }
 }
+
+/// <summary>指定メール群の本文を先読み取得し、取得できた分をローカル ID と共にコールバックへ渡す。</summary>
+internal sealed class PrefetchBodiesCommand : CommandBase<Pop3Client, int>
+{
+    private readonly Dalsanix.Mail.Services.Pop3.Pop3Processor _owner;
+    private readonly IReadOnlyList<(long Id, string Uid)> _targets;
+    private readonly Func<long, EmailDTO, Task> _onFetched;
+    private readonly CancellationToken _callerCt;
+
+    public PrefetchBodiesCommand(Dalsanix.Mail.Services.Pop3.Pop3Processor owner, IReadOnlyList<(long Id, string Uid)> targets,
+        Func<long, EmailDTO, Task> onFetched, CancellationToken callerCt)
+        { _owner = owner; _targets = targets; _onFetched = onFetched; _callerCt = callerCt; }
+    public override string Name => "PrefetchBodies";
+
+    protected override async Task<int> RunAsync(Pop3Client client, CancellationToken stopToken)
+    {
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(_callerCt, stopToken);
+        var ct = linked.Token;
+        int fetched = 0;
+        await using var session = await _owner.BeginSessionAsync(ct).ConfigureAwait(false);
+        var uids = await client.GetMessageUidsAsync(ct).ConfigureAwait(false);
+        foreach (var (id, uid) in _targets)
+        {
+            ct.ThrowIfCancellationRequested();
+            await _owner.DrainHighAsync(ct).ConfigureAwait(false);
+            var i = uids.IndexOf(uid);
+            if (i < 0) { CpLog.Warn($"[POP3]先読み: UID {uid} がサーバーに見つかりません。"); continue; }
+            try
+            {
+                await using var raw = await client.GetStreamAsync(i, cancellationToken: ct).ConfigureAwait(false);
+                var (message, originHash) = await RawMessageLoader.LoadWithHashAsync(raw, ct).ConfigureAwait(false);
+                var email = await Dalsanix.Mail.Services.Pop3.Pop3Protocol.BuildFullEmailAsync(message, _owner.AccountId, uid, originHash).ConfigureAwait(false);
+                await _onFetched(id, email).ConfigureAwait(false);
+                fetched++;
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            { CpLog.Err($"[POP3]先読みに失敗(acct={_owner.AccountId}, uid={uid}): {ex.Message}", ex); }
+        }
+        return fetched;
+    }
+}
+
+/// <summary>保持設定で削除対象となった UID を、本文を保存させてからサーバから削除する（QUIT で確定）。</summary>
+internal sealed class ApplyRetentionCommand : CommandBase<Pop3Client, int>
+{
+    private readonly Dalsanix.Mail.Services.Pop3.Pop3Processor _owner;
+    private readonly Func<string, bool> _shouldDelete;
+    private readonly Func<EmailDTO, Task> _saveBeforeDelete;
+    private readonly CancellationToken _callerCt;
+
+    public ApplyRetentionCommand(Dalsanix.Mail.Services.Pop3.Pop3Processor owner, Func<string, bool> shouldDelete,
+        Func<EmailDTO, Task> saveBeforeDelete, CancellationToken callerCt)
+        { _owner = owner; _shouldDelete = shouldDelete; _saveBeforeDelete = saveBeforeDelete; _callerCt = callerCt; }
+    public override string Name => "ApplyRetention";
+
+    protected override async Task<int> RunAsync(Pop3Client client, CancellationToken stopToken)
+    {
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(_callerCt, stopToken);
+        var ct = linked.Token;
+        int deleted = 0;
+        await using var session = await _owner.BeginSessionAsync(ct).ConfigureAwait(false);
+        var uids = await client.GetMessageUidsAsync(ct).ConfigureAwait(false);
+        for (int i = 0; i < uids.Count; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            await _owner.DrainHighAsync(ct).ConfigureAwait(false);
+            if (string.IsNullOrEmpty(uids[i]) || !_shouldDelete(uids[i])) continue;
+            // The full mail is saved first; a failed save keeps the server copy.
+            await using (var raw = await client.GetStreamAsync(i, cancellationToken: ct).ConfigureAwait(false))
+            {
+                var (message, originHash) = await RawMessageLoader.LoadWithHashAsync(raw, ct).ConfigureAwait(false);
+                var email = await Dalsanix.Mail.Services.Pop3.Pop3Protocol.BuildFullEmailAsync(message, _owner.AccountId, uids[i], originHash).ConfigureAwait(false);
+                await _saveBeforeDelete(email).ConfigureAwait(false);
+            }
+            await client.DeleteMessageAsync(i, ct).ConfigureAwait(false);
+            deleted++;
+        }
+        CpLog.Debug($"[POP3]保持設定による削除(acct={_owner.AccountId}): {deleted} 件");
+        return deleted;
+    }
+}
