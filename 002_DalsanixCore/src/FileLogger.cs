@@ -9,7 +9,7 @@ public sealed class FileLogger
 {
     private readonly object _lock = new();
 
-    public string FilePath { get; }
+    private string FilePath { get; }
 
     public FileLogger(string dir, string fileName)
     {

@@ -33,11 +33,6 @@ public class LocalHttpServer(string webRoot, int port, Router router, Func<HttpR
 
     public int Port { get; } = port;
 
-    public void AddHttpServerEventHandler(HttpServerEventHandler handler)
-    {
-        _dispatcher.AddHttpServerEventHandler(handler);
-    }
-
     public async Task<bool> StartAsync(CancellationToken cancellationToken = default)
     {
         var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());

@@ -4,11 +4,7 @@ namespace CupperUpdater;
 // どのパッケージも提供しないため最小の代替を置く。DPI 対応は Mono/net48 では何もしない。
 internal enum HighDpiMode
 {
-    DpiUnaware,
     SystemAware,
-    PerMonitor,
-    PerMonitorV2,
-    DpiUnawareGdiScaled,
 }
 
 internal static class ApplicationHighDpiShim

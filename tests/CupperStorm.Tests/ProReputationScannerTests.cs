@@ -17,45 +17,15 @@ public class ProReputationScannerTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
+    // Updated / NoUpdate / FetchFailed and the judging go through the program: StormProgramTests.
     [Fact]
-    public async Task UpdateDownloadsTheFeedOnceAndJudgesDomainsAsItSays()
+    public async Task UpdateWithoutAManifestUrlIsUnavailableAndLeavesNoDb()
     {
-        using var feed = new StubFeed(Path.Combine(_dir, "feed"), Domains);
-        var scanner = new ProReputationScanner(DbDir, _http, feed.ManifestUrl);
-        Assert.False(scanner.IsAvailable);
-
-        var first = await scanner.UpdateAsync();
-        var second = await scanner.UpdateAsync();
-
-        Assert.Equal((EnumReputationUpdateStatus.Updated, 1L), (first.Status, first.DbVersion));
-        Assert.Equal((EnumReputationUpdateStatus.NoUpdate, 1L), (second.Status, second.DbVersion));
-        Assert.True(scanner.IsAvailable);
-        var policies = await scanner.EvaluateAsync(
-            new[] { "evil.example", "Unlisted.example" }, new[] { "https://shady.example/login" });
-        Assert.Equal((EnumDomainReputation.Malicious, 95), (policies["evil.example"].Reputation, policies["evil.example"].Score));
-        Assert.Equal(EnumDomainReputation.Suspicious, policies["shady.example"].Reputation);
-        Assert.Equal(EnumDomainReputation.Unknown, policies["unlisted.example"].Reputation);
-
-        // 一覧が変わればフィードは次の版を出し、スキャナはそれを取り込む。
-        File.AppendAllText(feed.DomainsPath, "unlisted.example Malicious 80\n");
-        var third = await scanner.UpdateAsync();
-        Assert.Equal((EnumReputationUpdateStatus.Updated, 2L), (third.Status, third.DbVersion));
-        Assert.Equal(EnumDomainReputation.Malicious,
-            (await scanner.EvaluateAsync(new[] { "unlisted.example" }, Array.Empty<string>()))["unlisted.example"].Reputation);
-    }
-
-    [Theory]
-    [InlineData("listening-nothing", EnumReputationUpdateStatus.FetchFailed)]
-    [InlineData("", EnumReputationUpdateStatus.Unavailable)]
-    public async Task UpdateWithoutAFeedReportsItAndLeavesNoDb(string url, EnumReputationUpdateStatus expected)
-    {
-        if (url == "listening-nothing")
-            url = $"http://127.0.0.1:{StubFeed.FreePort()}/reputation-manifest.json";
-        var scanner = new ProReputationScanner(DbDir, _http, url);
+        var scanner = new ProReputationScanner(DbDir, _http, "");
 
         var result = await scanner.UpdateAsync();
 
-        Assert.Equal(expected, result.Status);
+        Assert.Equal(EnumReputationUpdateStatus.Unavailable, result.Status);
         Assert.Null(result.DbVersion);
         Assert.False(scanner.IsAvailable);
         Assert.Equal(EnumDomainReputation.Unknown,

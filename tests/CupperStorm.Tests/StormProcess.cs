@@ -18,7 +18,6 @@ internal sealed class StormProcess : IDisposable
     public int Port { get; }
     public string PipeName { get; }
     public string DatDir => Path.Combine(Root, "Storm", "dat");
-    public bool HasExited => _proc.HasExited;
     public int Pid => _proc.Id;
 
     public StormProcess(string root, string mailDb, string? manifestUrl = null, string? pipeSuffix = null)

@@ -198,7 +198,6 @@ public class CupperFacadeTests
         var subject = Unique("状態");
         var message = new SendMessageDTO { Subject = subject, Attachments = { new SendAttachmentDTO { FileName = "a.bin", Data = "AAECAw==" } } };
         long id = await Facade.SaveDraftAsync(_f.Imap, message);
-        await Facade.DeleteDraftAsync(await Facade.SaveDraftAsync(_f.Imap, new SendMessageDTO()));
         var mail = await ReceiveNewAsync(_f.Imap, EnumAccountType.IMAP, "CUPPER_TEST_IMAP_USER");
         int mid = (int)mail.ID;
         Assert.Contains(await WithConn(c => Facade.GetSpamCheckPendingMailsAsync(c, 10000)), m => m.ID == mid);

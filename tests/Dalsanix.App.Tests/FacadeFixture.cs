@@ -66,7 +66,8 @@ public sealed class FacadeFixture : IAsyncLifetime
             ImapAccount = new ImapAccountDTO { ImapHost = "127.0.0.1", ImapPort = Port("CUPPER_TEST_IMAP_PORT"), ImapSsl = EnumSslOption.None },
             SmtpAccount = new SmtpAccountDTO { SmtpHost = "127.0.0.1", SmtpPort = Port("CUPPER_TEST_SMTP_PORT"), SmtpSsl = EnumSslOption.None },
         };
-        await Facade.AccountManager.SaveAccountWithOptionsAsync(dto, options ?? new AccountOptionsDTO { SavingOption = (int)EnumSavingOption.SaveAndKeepStarred });
+        // 既定のオプション（日数 0 の日付指定）はサーバのメールを消さないので、テストどうしが互いのメールを消し合わない。
+        await Facade.AccountManager.SaveAccountWithOptionsAsync(dto, options ?? new AccountOptionsDTO());
         return (int)Facade.AccountManager.FindByMailAddress(address).ID;
     }
 

@@ -17,10 +17,6 @@ public class DbMailFieldService : DbServiceBase, IDbMailFieldService
     /// <summary>名前ごとに UPSERT する（渡されなかった既存の項目は残る）。</summary>
     public async Task SaveFieldsAsync(OpenedConnection conn, long mailId, IReadOnlyDictionary<string, string> fields, CancellationToken cancellationToken = default)
     {
-        if (fields is null)
-        {
-            return;
-        }
         foreach (var kv in fields)
         {
             if (string.IsNullOrEmpty(kv.Key))

@@ -115,7 +115,7 @@ public static class ViewFolderValidator
         return string.Equals((x ?? string.Empty).Trim(), (y ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>ルールが許す閉区間（整数・日付は端を 1 単位ずらして開区間を閉区間にする）。</summary>
+    /// <summary>ルールが許す閉区間（大小比較の開いた端は、日付は 1 日、数値はごく僅かずらして閉区間にする）。</summary>
     private static (double Lo, double Hi)? Range(FolderRuleDTO r, Kind kind)
     {
         string op = Op(r);

@@ -10,23 +10,19 @@ public sealed class SmtpSendJob
 {
     private volatile SmtpSendStage _stage = SmtpSendStage.Queued;
 
-    internal SmtpSendJob(BaseAccountDTO baseacc, SmtpAccountDTO smtp, SendMessageDTO message, string recipient, string? clientToken)
+    internal SmtpSendJob(BaseAccountDTO baseacc, SmtpAccountDTO smtp, SendMessageDTO message, string recipient)
     {
         Base = baseacc;
         Smtp = smtp;
         Message = message;
         Recipient = recipient;
-        ClientToken = clientToken;
     }
 
-    public Guid Id { get; } = Guid.NewGuid();
     public BaseAccountDTO Base { get; }
     public SmtpAccountDTO Smtp { get; }
     public SendMessageDTO Message { get; }
     /// <summary>トレイ表示用の宛先（To を ", " で連結したもの）。</summary>
     public string Recipient { get; }
-    /// <summary>クライアントが発行した冪等キー（null / 空は重複判定しない）。</summary>
-    public string? ClientToken { get; }
 
     public SmtpSendStage Stage { get => _stage; internal set => _stage = value; }
     /// <summary>Failed のときの理由。</summary>

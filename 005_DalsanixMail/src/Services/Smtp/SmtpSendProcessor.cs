@@ -29,7 +29,7 @@ public sealed class SmtpSendProcessor : CupperTask
     /// <summary>送信ジョブを送信トレイへ積む。</summary>
     public SmtpSendJob EnqueueSend(BaseAccountDTO baseacc, SmtpAccountDTO smtp, SendMessageDTO message, string recipient, string? clientToken)
     {
-        var job = new SmtpSendJob(baseacc, smtp, message, recipient, clientToken);
+        var job = new SmtpSendJob(baseacc, smtp, message, recipient);
         if (!string.IsNullOrEmpty(clientToken))
         {
             lock (_tokenLock)

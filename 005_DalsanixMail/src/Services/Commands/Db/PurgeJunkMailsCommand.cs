@@ -1,6 +1,7 @@
 using System.Data.Common;
 using Dalsanix.Core.Tasks;
 using Dalsanix.Data;
+using static Dalsanix.Mail.Services.DbSql;
 
 namespace Dalsanix.Mail.Services.Commands.Db;
 
@@ -53,17 +54,9 @@ WHERE account_type = @account_type AND account_id = @account_id
     {
         await using DbCommand cmd = conn.CreateCommand();
         cmd.CommandText = sql;
-        Add(cmd, "@account_type", _accountType ?? string.Empty);
-        Add(cmd, "@account_id", _accountId);
-        Add(cmd, "@cutoff", _cutoffTick);
+        AddParameter(cmd, "@account_type", _accountType);
+        AddParameter(cmd, "@account_id", _accountId);
+        AddParameter(cmd, "@cutoff", _cutoffTick);
         return await cmd.ExecuteNonQueryAsync(ct);
-    }
-
-    private static void Add(DbCommand cmd, string name, object value)
-    {
-        DbParameter p = cmd.CreateParameter();
-        p.ParameterName = name;
-        p.Value = value;
-        cmd.Parameters.Add(p);
     }
 }
