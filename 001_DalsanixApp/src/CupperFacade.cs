@@ -194,6 +194,9 @@ namespace Dalsanix.App
 
             // in_reply_to／references は EmailDTO.Fields に保存し、返信スレッドの文脈を保つ。
             Dictionary<string, string> fields = new();
+            // bcc is kept the same way as for drafts, since EmailDTO has no field of its own for it.
+            if (msg.Bcc is not null && msg.Bcc.Count > 0)
+                fields["bcc"] = string.Join(",", msg.Bcc);
             // These keys are written only when the value has visible text, so a reply keeps its
             // thread context and a new message saves no empty entries.
             if (!string.IsNullOrWhiteSpace(msg.InReplyTo)) fields["in_reply_to"] = msg.InReplyTo!;

@@ -337,9 +337,11 @@ namespace Dalsanix.App {
                 return;
             }
 
-            // If two rows share a UID, the later row overwrites the earlier one.
+            // If two rows share a UID, the later row overwrites the earlier one. A row without a UID
+            // matches no server message and is left out.
             var byUid = new Dictionary<string, (long MailId, long ReceivedAt)>();
             foreach (var m in local) {
+                if (m.Uid is null) continue;
                 byUid[m.Uid] = (m.MailId, m.ReceivedAt);
             }
 

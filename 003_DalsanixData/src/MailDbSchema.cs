@@ -171,11 +171,9 @@ CREATE TABLE IF NOT EXISTS ""sync_logs"" (
 CREATE INDEX IF NOT EXISTS ""idx_sync_logs_started""
     ON ""sync_logs"" (""started_at_tick"" DESC);
 
--- 受信時の重複判定（message_id / account_id+pop3_uid）を高速化する
+-- 受信時の重複判定（message_id）を高速化する。account_id+pop3_uid の索引は MigrateSchema で列の追加後に作る
 CREATE INDEX IF NOT EXISTS ""idx_mails_message_id""
     ON ""mails"" (""message_id"");
-CREATE INDEX IF NOT EXISTS ""idx_mails_account_uid""
-    ON ""mails"" (""account_id"", ""pop3_uid"");
 CREATE INDEX IF NOT EXISTS ""idx_attachments_mail_id""
     ON ""attachments"" (""mail_id"");
 
@@ -237,6 +235,13 @@ CREATE INDEX IF NOT EXISTS ""idx_mail_fields_name_value""
                     cmd.ExecuteNonQuery();
                     CpLog.Info("MailDbSchema: mails.pop3_uid カラムを追加しました。");
                 }
+            }
+            // 受信時の重複判定（account_id+pop3_uid）を高速化する
+            using (SqliteCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = @"CREATE INDEX IF NOT EXISTS ""idx_mails_account_uid""
+    ON ""mails"" (""account_id"", ""pop3_uid"");";
+                cmd.ExecuteNonQuery();
             }
             // 本文非同期取得（遅延）用。0=本文なし（要取得）/ 1=本文取得済み。SchemaSQL に無い場合のみ追加する
             if (!ColumnExists(conn, "mails", "body_fetched"))

@@ -23,6 +23,7 @@ public static class SpamRuleJudge
     private const int ScoreManyUrls = 10;
     private const int ScoreAllCapsSubject = 10;
     private const int ScoreSenderLinkDomainMismatch = 10;
+    private const int ManyUrlsCount = 15;
 
     private static readonly HashSet<string> SuspiciousTlds = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -118,7 +119,7 @@ public static class SpamRuleJudge
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex DomainLikeRegex = new(
-        @"\b([a-z0-9-]+(\.[a-z0-9-]+)+\.(?:jp|com|net|org|io|co|ne|shop|top|info|biz))\b",
+        @"\b([a-z0-9-]+(\.[a-z0-9-]+)*\.(?:jp|com|net|org|io|co|ne|shop|top|info|biz))\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>ルールスコアでの評価（件名/本文/URL/送信者ドメイン/Authentication-Results を使う）。</summary>
@@ -216,7 +217,7 @@ public static class SpamRuleJudge
             Add(ScorePunycode, "リンク先にpunycode");
         }
 
-        if (urls.Count >= ScoreKeywordEach)
+        if (urls.Count >= ManyUrlsCount)
         {
             Add(ScoreManyUrls, $"URL多数({urls.Count})");
         }

@@ -43,17 +43,17 @@ namespace CupperStorm
             // Windows サービス用へ差し替えて、SCM からの Stop コマンドで停止できるようにする。
             bool isWindowsService = WindowsServiceHelpers.IsWindowsService();
 
-            if (isWindowsService)
-            {
-                // Registered before AddWindowsService; this custom lifetime is used only when
-                // started by the service control manager.
-                builder.Services.AddSingleton<IHostLifetime, CupperStormLifetime>();
-            }
-
             builder.Services.AddWindowsService(options =>
             {
                 options.ServiceName = "CupperStorm";
             });
+
+            if (isWindowsService)
+            {
+                // Registered after AddWindowsService so that it replaces the lifetime registered
+                // there; this custom lifetime is used only when started by the service control manager.
+                builder.Services.AddSingleton<IHostLifetime, CupperStormLifetime>();
+            }
 
             if (OperatingSystem.IsWindows()) builder.Logging.AddEventLog();
 

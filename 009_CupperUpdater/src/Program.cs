@@ -468,8 +468,9 @@ internal static class Program
                     // are treated as not under root and released.
                     var main = p.MainModule?.FileName;
                     // Only processes whose executable lives under root count, so another
-                    // installation with the same process name is never waited on or killed.
-                    if (main is not null && main.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                    // installation with the same process name is never waited on or killed. The
+                    // trailing separator keeps out a sibling folder whose name starts with root's.
+                    if (main is not null && main.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         list.Add(p);
                     else
                         p.Dispose();

@@ -51,6 +51,7 @@ public class SpamRuleJudgeTests
     [InlineData("Shop <news@example.com>", "spf=pass; dmarc=fail", false, SenderAuthVerdict.Spoofed)]
     [InlineData("PayPal Service <info@example.com>", "dmarc=pass", true, SenderAuthVerdict.Spoofed)]
     [InlineData("\"billing.example.net\" <info@example.com>", "dmarc=pass", true, SenderAuthVerdict.Spoofed)]
+    [InlineData("\"example.net\" <info@example.com>", "dmarc=pass", true, SenderAuthVerdict.Spoofed)]
     public void SenderAuthSeparatesAlignmentFailureAndDisplayNameSpoof(string from, string auth, bool aligned, SenderAuthVerdict expected)
     {
         var mail = auth.Length == 0 ? Mail(from, "hello", "hi") : Mail(from, "hello", "hi", "Authentication-Results: mx.local; " + auth);

@@ -70,4 +70,30 @@ INSERT INTO ""message_fts""(""message_fts"", ""rank"") VALUES ('integrity-check'
         }
         Assert.Equal(new[] { before, after }, Search(conn, "example"));
     }
+
+    [Fact]
+    public void OlderMailsTableWithoutPop3UidIsMigratedAndIndexed()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "maildb_" + Guid.NewGuid().ToString("N") + ".db");
+        using var conn = new SqliteConnection($"Data Source={path};Pooling=False");
+        conn.Open();
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = @"CREATE TABLE ""mails"" (""ID"" INTEGER NOT NULL, ""account_type"" TEXT NOT NULL DEFAULT '',
+    ""account_id"" INTEGER NOT NULL DEFAULT 0, ""headers"" TEXT NOT NULL DEFAULT '', ""mail_from"" TEXT NOT NULL DEFAULT '',
+    ""mail_to"" TEXT NOT NULL DEFAULT '', ""mail_cc"" TEXT NOT NULL DEFAULT '', ""subject"" TEXT NOT NULL DEFAULT '',
+    ""text_body"" TEXT NOT NULL DEFAULT '', ""html_body"" TEXT NOT NULL DEFAULT '', ""sent_date_text"" TEXT NOT NULL DEFAULT '',
+    ""sent_date_tick"" INTEGER NOT NULL DEFAULT 0, ""received_date_text"" TEXT NOT NULL DEFAULT '',
+    ""received_date_tick"" INTEGER NOT NULL DEFAULT 0, ""message_id"" TEXT NOT NULL DEFAULT '', PRIMARY KEY(""ID"" AUTOINCREMENT));";
+            cmd.ExecuteNonQuery();
+        }
+        OpenedConnection.ApplyPragmas(conn);
+
+        MailDbSchema.CreateSharedTables(conn);
+        MailDbSchema.MigrateSchema(conn);
+
+        using var check = conn.CreateCommand();
+        check.CommandText = @"SELECT ""sql"" FROM ""sqlite_master"" WHERE ""name"" = 'idx_mails_account_uid';";
+        Assert.Contains("pop3_uid", (string)check.ExecuteScalar()!);
+    }
 }

@@ -15,7 +15,10 @@ public abstract class JsonObject : CpObject
     /// Copies the Guid the base constructor generated into the overriding property.
     /// </summary>
     public JsonObject() => GUID = base.GUID;
-    public JsonObject(Guid guid) => GUID = guid;
+    /// <summary>
+    /// Hands the Guid to the base as well, so equality and hashing use it.
+    /// </summary>
+    public JsonObject(Guid guid) : base(guid) => GUID = guid;
 
     public string ToJson()
     {

@@ -50,8 +50,8 @@ public class TextCssResultRequestHandler : RequestHandlerBase, PathRequestHandle
 
             // Date and Last-Modified are both set to the current time, and Cache-Control forbids
             // storage, so every request is served fresh content.
-            response.AddHeader("Date", DateTime.Now.ToString("r"));
-            response.AddHeader("Last-Modified", DateTime.Now.ToString("r"));
+            response.AddHeader("Date", DateTime.UtcNow.ToString("r"));
+            response.AddHeader("Last-Modified", DateTime.UtcNow.ToString("r"));
             response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
 
             // The length is taken from the UTF-8 bytes rather than the character count, so

@@ -78,8 +78,8 @@ public class HtmlResultRequestHandler : RequestHandlerBase, PathRequestHandler
 
             // ヘッダーとステータスコードのためのレスポンスを作成
             SetUpResponse(response);
-            response.AddHeader("Date", DateTime.Now.ToString("r"));
-            response.AddHeader("Last-Modified", DateTime.Now.ToString("r"));
+            response.AddHeader("Date", DateTime.UtcNow.ToString("r"));
+            response.AddHeader("Last-Modified", DateTime.UtcNow.ToString("r"));
             response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
 
             // The StatusCode set by ProcessData is reapplied here with the content type; the error

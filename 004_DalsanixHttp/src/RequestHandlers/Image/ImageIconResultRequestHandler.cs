@@ -22,10 +22,10 @@ public class ImageIconResultRequestHandler : RequestHandlerBase, PathRequestHand
     //
     private string _image_path = string.Empty;
     /// <summary>
-    /// Served with the icon MIME type even when the path points at a PNG such as the default error
+    /// The icon MIME type, or the PNG one when the path points at a PNG such as the default error
     /// image.
     /// </summary>
-    protected override string ContentType => "image/x-icon";
+    protected override string ContentType => _image_path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/x-icon";
     
     /// <summary>
     /// 慣例。静的ファイルPathRequestHandlerとして、スタートアップで登録したディレクトリごとにインスタンスが作られる。
@@ -116,8 +116,8 @@ public class ImageIconResultRequestHandler : RequestHandlerBase, PathRequestHand
             // header のレスポンス作成
             SetUpResponse(response);
 
-            response.AddHeader("Date", DateTime.Now.ToString("r"));
-            response.AddHeader("Last-Modified", DateTime.Now.ToString("r"));
+            response.AddHeader("Date", DateTime.UtcNow.ToString("r"));
+            response.AddHeader("Last-Modified", DateTime.UtcNow.ToString("r"));
             response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
 
             // body を作成

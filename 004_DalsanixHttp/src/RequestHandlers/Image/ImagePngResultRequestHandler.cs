@@ -112,8 +112,8 @@ public class ImagePngResultRequestHandler : RequestHandlerBase, PathRequestHandl
             // header のレスポンス作成
             SetUpResponse(response);
 
-            response.AddHeader("Date", DateTime.Now.ToString("r"));
-            response.AddHeader("Last-Modified", DateTime.Now.ToString("r"));
+            response.AddHeader("Date", DateTime.UtcNow.ToString("r"));
+            response.AddHeader("Last-Modified", DateTime.UtcNow.ToString("r"));
             response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
 
             // body を作成

@@ -78,8 +78,8 @@ public class JavaScriptResultRequestHandler : RequestHandlerBase, PathRequestHan
                 
             // ヘッダーとステータスコードのためのレスポンスをあらかじめ作る。本文記載後に、レスポンスを出す。
             SetUpResponse(response);
-            response.AddHeader("Date", DateTime.Now.ToString("r"));
-            response.AddHeader("Last-Modified", DateTime.Now.ToString("r"));
+            response.AddHeader("Date", DateTime.UtcNow.ToString("r"));
+            response.AddHeader("Last-Modified", DateTime.UtcNow.ToString("r"));
             response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
 
             // HTTPサーバのレスポンス作成  　write bodyの値は上記のProcessData()で入力された値

@@ -125,8 +125,8 @@ namespace Dalsanix.Http.RequestHandlers.Rest;
                 SetUpResponse(response);
                 // Both headers use the same "r" (RFC 1123) format, so the response always looks
                 // freshly modified.
-                response.AddHeader("Date", DateTime.Now.ToString("r"));
-                response.AddHeader("Last-Modified", DateTime.Now.ToString("r"));
+                response.AddHeader("Date", DateTime.UtcNow.ToString("r"));
+                response.AddHeader("Last-Modified", DateTime.UtcNow.ToString("r"));
                 response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
 
                 // HTTPサーバのレスポンス作成  　write bodyの値は上記のProcessData()で入力されたresult値
