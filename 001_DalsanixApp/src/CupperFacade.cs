@@ -375,8 +375,8 @@ namespace Dalsanix.App
         public bool IsReceiving => _accountManager.IsReceiving;
 
         /// <summary>受信ステータス（アカウント毎の状態／最新エラー）のスナップショット。ステータスバー表示用。</summary>
-        public (IReadOnlyList<(string MailAddress, int State, int NewCount, bool ConnectingPop, bool ConnectingSmtp)> Statuses,
-                IReadOnlyList<(string MailAddress, string Message)> Errors) GetReceiveStatus()
+        public (IReadOnlyList<(string Account, int Current, int Total, bool Done, bool Failed)> Statuses,
+                IReadOnlyList<(string Account, string Error)> Errors) GetReceiveStatus()
             => (_accountManager.SnapshotStatuses(), _accountManager.ErrorsSnapshot());
 
         /// <summary>全組込みタスクの (Name, State.ToString(), PendingCount) スナップショット（ステータス画面のタスク一覧用）。</summary>

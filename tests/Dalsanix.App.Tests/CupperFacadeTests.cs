@@ -98,7 +98,7 @@ public class CupperFacadeTests
             Assert.Contains(tasks, t => t.Name == "DbWriter[cupper_mail]");
             Assert.Contains(tasks, t => t.Name.StartsWith("DbReader[cupper_mail#"));
             await FacadeFixture.WaitUntilAsync(() => Task.FromResult(
-                Facade.GetReceiveStatus().Statuses.Any(s => s.MailAddress == "imap")));
+                Facade.GetReceiveStatus().Statuses.Any(s => s.Account == "imap")));
         }
         finally
         {
