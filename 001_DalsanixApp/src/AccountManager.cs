@@ -42,7 +42,7 @@ namespace Dalsanix.App
         private readonly SemaphoreSlim _lock = new SemaphoreSlim(1, 1);
         private Dictionary<long, AccountDTO> _accounts = new Dictionary<long, AccountDTO>();
 
-        private readonly IDbAccountService _db_pop3_acc;
+        private readonly IDbAccountService _db_account;
         private readonly IDbAccountOptionsService _db_options;
         private readonly IDbFolderService _db_folder;
         private readonly DbWriterProcessor _dbWriter;
@@ -99,13 +99,13 @@ namespace Dalsanix.App
         public event EventHandler<MailReceiveOutcomeEventArg> ReceiveOutcome = delegate { };
 
         public AccountManager(
-            IDbAccountService db_pop3_acc, IDbAccountOptionsService db_options, IDbFolderService db_folder,
+            IDbAccountService db_account, IDbAccountOptionsService db_options, IDbFolderService db_folder,
             DbWriterProcessor dbWriter, IPop3Service pop3, IImapService imap,
             IDbMailService dbMail, IDbAttachmentService dbAttachment,
             IDbMailFieldService dbField, IDbSyncLogService dbSyncLog,
             PooledProcessorMap<string, DbReaderProcessor> dbReaderPool)
         {
-            _db_pop3_acc = db_pop3_acc;
+            _db_account = db_account;
             _db_options = db_options;
             _db_folder = db_folder;
             _dbWriter = dbWriter;
@@ -340,7 +340,7 @@ namespace Dalsanix.App
             }
 
             // メール・添付・取得ログのデータを一括削除
-            await _dbWriter.Enqueue<bool>(new DeleteAccountUnitCommand(id, _db_pop3_acc));
+            await _dbWriter.Enqueue<bool>(new DeleteAccountUnitCommand(id, _db_account));
         }
 
         private void OnReceiveOutcome(object sender, MailReceiveOutcomeEventArg e)
@@ -447,7 +447,7 @@ namespace Dalsanix.App
 
         public async Task ReloadAsync(OpenedConnection conn, CancellationToken cancellationToken = default)
         {
-            var list = await _db_pop3_acc.GetAllAsync(conn, cancellationToken);
+            var list = await _db_account.GetAllAsync(conn, cancellationToken);
             var dict = new Dictionary<long, AccountDTO>();
             foreach (var acc in list)
             {
@@ -481,7 +481,7 @@ namespace Dalsanix.App
         {
             // The ID comes from the save command, so the cached copy and event carry the stored ID
             // even when the DTO was new.
-            long newId = await _dbWriter.Enqueue<long>(new SaveAccountUnitCommand(dto, options, _db_pop3_acc, _db_options, _db_folder));
+            long newId = await _dbWriter.Enqueue<long>(new SaveAccountUnitCommand(dto, options, _db_account, _db_options, _db_folder));
             var saved = dto.Clone();
             saved.ID = newId;
 

@@ -57,7 +57,7 @@ namespace CupperStorm
             smtpSendProcessor.Start();
 
             AccountManager accountManager = new AccountManager(
-                db_pop3_acc: accountService,
+                db_account: accountService,
                 db_options: optionsService,
                 db_folder: folderService,
                 dbWriter: writer,
