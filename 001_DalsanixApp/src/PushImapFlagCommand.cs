@@ -31,14 +31,14 @@ namespace Dalsanix.App {
 
         protected override async Task<bool> RunAsync(OpenedConnection conn, CancellationToken ct) {
             try {
-                EmailDTO? m = await _dbMail.GetByIdAsync(conn, (int)_mailId, ct).ConfigureAwait(false);
+                EmailDTO? mail = await _dbMail.GetByIdAsync(conn, (int)_mailId, ct).ConfigureAwait(false);
                 // A mail with no UID has no server copy to update, so it is skipped rather than
                 // treated as an error.
-                if (m is null || string.IsNullOrEmpty(m.Pop3Uid)) return false;   // 未受信分は反映対象外
-                AccountDTO? a = _accountManager.GetAccountById((int)m.AccountID);
+                if (mail is null || string.IsNullOrEmpty(mail.Pop3Uid)) return false;   // 未受信分は反映対象外
+                AccountDTO? account = _accountManager.GetAccountById((int)mail.AccountID);
                 // POP3 has no server-side flags, so any account that is not IMAP returns false.
-                if (a is null || a.BaseAccount.AccountType != EnumAccountType.IMAP) return false;
-                await _imap.PushFlagsAsync(a.ID, a.BaseAccount, a.ImapAccount, m.Pop3Uid,
+                if (account is null || account.BaseAccount.AccountType != EnumAccountType.IMAP) return false;
+                await _imap.PushFlagsAsync(account.ID, account.BaseAccount, account.ImapAccount, mail.Pop3Uid,
                     _seen, _starred, ct).ConfigureAwait(false);
                 return true;
             }
