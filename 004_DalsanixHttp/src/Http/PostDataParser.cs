@@ -21,8 +21,7 @@ public class PostDataParser
             return post; // nothing to parse
         }
 
-        var type = ctype.Type;
-        switch (type)
+        switch (ctype.Type)
         {
             case EnumContentType.TextPlain:
                 break;
