@@ -43,7 +43,7 @@ public class HtmlResultRequestHandler : RequestHandlerBase, PathRequestHandler
     /// <exception cref="UnauthorizedException"></exception>
     protected virtual void ProcessHeaders(HttpRequestInfo info)
     {
-        // ① ヘッダー処理
+        // ヘッダー処理
     }
 
     /// <summary>
@@ -52,7 +52,7 @@ public class HtmlResultRequestHandler : RequestHandlerBase, PathRequestHandler
     /// <param name="info"></param>
     protected virtual void ProcessData(HttpRequestInfo info)
     {
-        // ⑦  データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
+        // データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
     }
     
     public void HandleRequest(HttpRequestInfo info, HttpServerResponse response)
@@ -67,10 +67,10 @@ public class HtmlResultRequestHandler : RequestHandlerBase, PathRequestHandler
             // リセット
             Reset();
 
-            // ① ヘッダー処理 (認証等は ProcessHeaders にて実装)
+            // ヘッダー処理 (認証等は ProcessHeaders にて実装)
             ProcessHeaders(info);
 
-            // ⑦  データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
+            // データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
             ProcessData(info);
 
             // ステータス

@@ -44,7 +44,7 @@ public class ImageIconResultRequestHandler : RequestHandlerBase, PathRequestHand
     /// <exception cref="UnauthorizedException"></exception>
     protected virtual void ProcessHeaders(HttpRequestInfo info)
     {
-        // ① ヘッダー処理
+        // ヘッダー処理
     }
 
     /// <summary>
@@ -53,7 +53,7 @@ public class ImageIconResultRequestHandler : RequestHandlerBase, PathRequestHand
     /// <param name="info"></param>
     protected virtual void ProcessData(HttpRequestInfo info)
     {
-        // ⑦  データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
+        // データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ public class ImagePngResultRequestHandler : RequestHandlerBase, PathRequestHandl
     /// <exception cref="UnauthorizedException"></exception>
     protected virtual void ProcessHeaders(HttpRequestInfo info)
     {
-        // ① ヘッダー処理
+        // ヘッダー処理
     }
 
     /// <summary>
@@ -52,7 +52,7 @@ public class ImagePngResultRequestHandler : RequestHandlerBase, PathRequestHandl
     /// <param name="info"></param>
     protected virtual void ProcessData(HttpRequestInfo info)
     {
-        // ⑦  データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
+        // データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
     }
 
     /// <summary>

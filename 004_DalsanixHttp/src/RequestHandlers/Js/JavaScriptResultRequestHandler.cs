@@ -39,7 +39,7 @@ public class JavaScriptResultRequestHandler : RequestHandlerBase, PathRequestHan
     /// <exception cref="UnauthorizedException"></exception>
     protected virtual void ProcessHeaders(HttpRequestInfo info)
     {
-        // ① ヘッダー処理
+        // ヘッダー処理
     }
 
     /// <summary>
@@ -48,7 +48,7 @@ public class JavaScriptResultRequestHandler : RequestHandlerBase, PathRequestHan
     /// <param name="info"></param>
     protected virtual void ProcessData(HttpRequestInfo info)
     {
-        // ⑦  データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
+        // データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
     }
     
     /// <summary>
@@ -67,10 +67,10 @@ public class JavaScriptResultRequestHandler : RequestHandlerBase, PathRequestHan
             // リセット
             Reset();
 
-            // ① ヘッダー処理　authは、root handler1 を use するhandlerで利用する
+            // ヘッダー処理　authは、root handler1 を use するhandlerで利用する
             ProcessHeaders(info);
 
-            // ⑦  データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
+            // データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
             ProcessData(info);
                 
             // ステータス

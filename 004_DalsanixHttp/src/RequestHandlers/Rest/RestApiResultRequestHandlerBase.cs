@@ -114,7 +114,7 @@ namespace Dalsanix.Http.RequestHandlers.Rest;
                 // http header の解析　authは、root handler1 を use するhandlerで利用する
                 ProcessHeaders(info);
 
-                // ⑦  データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
+                // データ記録処理 入力は、info inにセットする、また、DB処理を実行する。result は戻り値のresultにセットする
                 ProcessData(info);
 
                 
