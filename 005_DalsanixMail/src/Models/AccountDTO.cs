@@ -1,4 +1,5 @@
 using Dalsanix.Mail.Constants;
+using Dalsanix.Mail.Protocols;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
 
@@ -66,7 +67,7 @@ public record Pop3AccountDTO
         Pop3Host = "";
         // Defaults pair port 995 with SSL on connect; changing one without the other gives a
         // mismatched pair.
-        Pop3Port = 995;
+        Pop3Port = POP3.DEFAULT_SSL_PORT;
         Pop3Ssl = EnumSslOption.SslOnConnect;
     }
 }
@@ -90,7 +91,7 @@ public record ImapAccountDTO
     {
         ImapHost = "";
         // Defaults pair port 993 with SSL on connect, matching IMAP.DEFAULT_SSL_PORT.
-        ImapPort = 993;
+        ImapPort = IMAP.DEFAULT_SSL_PORT;
         ImapSsl = EnumSslOption.SslOnConnect;
     }
 }
@@ -114,7 +115,7 @@ public record SmtpAccountDTO
     {
         SmtpHost = "";
         // Defaults pair submission port 587 with STARTTLS, not SSL on connect.
-        SmtpPort = 587;
+        SmtpPort = SMTP.DEFAULT_SUBMISSION_PORT;
         SmtpSsl = EnumSslOption.StartTls;
     }
 }
