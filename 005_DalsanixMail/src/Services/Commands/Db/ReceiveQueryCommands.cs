@@ -22,7 +22,7 @@ public sealed class GetRetentionInfoCommand : CommandBase<OpenedConnection, List
 
     protected override async Task<List<(long MailId, string? Uid, long ReceivedAt, bool IsStarred)>> RunAsync(OpenedConnection conn, CancellationToken ct)
         => (await _dbMail.GetRetentionInfoAsync(conn, _accountId, ct))
-            .Select(m => (m.Id, (string?)m.ImapUid, m.ReceivedAt, m.Starred)).ToList();
+            .Select(m => (m.Id, m.ImapUid, m.ReceivedAt, m.Starred)).ToList();
 }
 
 /// <summary>
