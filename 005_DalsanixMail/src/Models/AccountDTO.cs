@@ -255,7 +255,7 @@ public static class AccountDtoExtensions
 
         // The empty constructor's defaults are built first and then overwritten by the
         // initializer.
-        var dto = new AccountDTO
+        return new AccountDTO
         {
             RootMailbox = src.RootMailbox?.Clone() ?? new Mailbox(),
             ID = src.ID,
@@ -264,7 +264,5 @@ public static class AccountDtoExtensions
             ImapAccount = src.ImapAccount.Clone(),
             SmtpAccount = src.SmtpAccount.Clone(),
         };
-
-        return dto;
     }
 }
