@@ -64,7 +64,7 @@ public sealed class ImapProcessor : CupperProcessor<ImapClient>
         => Enqueue<int>(new ImapReceiveSystemFolderCommand(this, folder, existingUids, onReceived, accountName));
 
     /// <summary>指定メールの本文を先読み取得する。</summary>
-    public Task<int> PrefetchBodiesAsync(IReadOnlyList<(long MailboxId, string Uid)> targets, Func<long, EmailDTO, Task> onFetched, CancellationToken ct)
+    public Task<int> PrefetchBodiesAsync(IReadOnlyList<(long Id, string Uid)> targets, Func<long, EmailDTO, Task> onFetched, CancellationToken ct)
         => Enqueue<int>(new ImapPrefetchBodiesCommand(this, targets, onFetched, ct));
 
     /// <summary>削除対象と判定されたメールをサーバから削除する。</summary>

@@ -190,11 +190,11 @@ internal sealed class ImapReceiveSystemFolderCommand : CommandBase<ImapClient, i
 internal sealed class ImapPrefetchBodiesCommand : CommandBase<ImapClient, int>
 {
     private readonly ImapProcessor _owner;
-    private readonly IReadOnlyList<(long MailboxId, string Uid)> _targets;
+    private readonly IReadOnlyList<(long Id, string Uid)> _targets;
     private readonly Func<long, EmailDTO, Task> _onFetched;
     private readonly CancellationToken _callerCt;
 
-    public ImapPrefetchBodiesCommand(ImapProcessor owner, IReadOnlyList<(long MailboxId, string Uid)> targets,
+    public ImapPrefetchBodiesCommand(ImapProcessor owner, IReadOnlyList<(long Id, string Uid)> targets,
         Func<long, EmailDTO, Task> onFetched, CancellationToken callerCt)
         { _owner = owner; _targets = targets; _onFetched = onFetched; _callerCt = callerCt; }
     public override string Name => "PrefetchBodies";
