@@ -10,5 +10,5 @@ namespace CupperSpam;
 public sealed record SpamRuleVerdict(int Score, IReadOnlyList<string> Reasons)
 {
     /// <summary>スパムと判定するか（<see cref="Score"/> が 60 以上）。</summary>
-    public bool IsSpam => Score >= 60;
+    public bool IsSpam => Score >= SpamRuleJudge.SpamThreshold;
 }
