@@ -101,7 +101,7 @@ internal static class Program
                 package = Path.Combine(updaterDir, "download", "CupperUpdate-" + stamp + ".zip");
                 using var http = new HttpClient { Timeout = DownloadTimeout };
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("CupperUpdater/1.1");
-                var sha = await UpdaterCore.DownloadPackageAsync(
+                var downloadedPath = await UpdaterCore.DownloadPackageAsync(
                     http, o.PackageUrl!, o.Sha ?? string.Empty, package,
                     (done, total) => ReportBytes(form, s, done, total),
                     onVerifying: () => form.SetStage(s.Verifying, indeterminate: false),
@@ -109,7 +109,7 @@ internal static class Program
                 // Cancellation is checked before the null result, so a cancelled download is
                 // reported as a cancel and not as a download error.
                 if (ct.IsCancellationRequested) return Canceled(form, o, relaunch: false);
-                if (sha is null) return Fail(form, o, s, s.ErrorDownload, 2);
+                if (downloadedPath is null) return Fail(form, o, s, s.ErrorDownload, 2);
                 downloaded = true;
             }
             else if (!string.IsNullOrWhiteSpace(o.Sha))
