@@ -52,12 +52,12 @@ namespace CupperReputation
             CancellationToken cancellationToken = default)
         {
             var result = new Dictionary<string, DomainPolicyDTO>(StringComparer.OrdinalIgnoreCase);
-            foreach (var d in domains ?? (IReadOnlyCollection<string>)Array.Empty<string>())
+            foreach (var d in domains ?? Array.Empty<string>())
             {
                 if (!string.IsNullOrWhiteSpace(d))
                     result[d.Trim()] = new DomainPolicyDTO { Domain = d.Trim().ToLowerInvariant() };
             }
-            foreach (var u in urls ?? (IReadOnlyCollection<string>)Array.Empty<string>())
+            foreach (var u in urls ?? Array.Empty<string>())
             {
                 if (Uri.TryCreate(u, UriKind.Absolute, out var uri) && !string.IsNullOrEmpty(uri.Host)
                     && !result.ContainsKey(uri.Host))
