@@ -16,7 +16,7 @@ public interface IDomainReputationService
     bool IsAvailable { get; }
 
     /// <summary>
-    /// Returns a policy keyed by string, presumably one for each domain.
+    /// Returns a policy keyed by string, one for each domain.
     /// </summary>
     Task<Dictionary<string, DomainPolicyDTO>> EvaluateAsync(
         IReadOnlyCollection<string> domains,
